@@ -15,7 +15,7 @@ namespace CBFSInstaller
             // otherwise.
             if (args.Length != 2)
             {
-                Console.Error.WriteLine("Error: arguments invalid.  Usage: CBFSInstaller.exe <install|unistall> CBFS.cab");
+                Console.Error.WriteLine("Error: arguments invalid.  Usage: CBFSInstaller.exe <install|uninstall> CBFS.cab");
                 return -1;
             }
 
@@ -32,17 +32,20 @@ namespace CBFSInstaller
             // This uses the current user's Trusted Publishers store, so the temporary trust
             // affects only this user.
             X509Store store = new X509Store(StoreName.TrustedPublisher, StoreLocation.CurrentUser);
+            X509Certificate2 cert = null;
+            int nCertBefore = 0;
+            int nCertAfter = 0;
             try
             {
                 store.Open(OpenFlags.ReadWrite);
                 // The certificate count is compared after the Add to tell whether this run
                 // actually inserted the certificate. If it was already trusted, the count stays
                 // the same and the certificate is left in place.
-                int nCertBefore = store.Certificates.Count;
+                nCertBefore = store.Certificates.Count;
 
-                X509Certificate2 cert = new X509Certificate2(CBFSInstallerResources.MivazoDriverCertificate);
+                cert = new X509Certificate2(CBFSInstallerResources.MivazoDriverCertificate);
                 store.Add(cert);
-                int nCertAfter = store.Certificates.Count;
+                nCertAfter = store.Certificates.Count;
 
                 switch (args[0])
                 {
@@ -53,14 +56,8 @@ namespace CBFSInstaller
                         CallbackFileSystem.Uninstall(cabFile, Program.mProduct, ref rc);
                         break;
                     default:
-                        Console.Error.WriteLine("Error: arguments invalid.  Usage: CBFSInstaller.exe <install|unistall> CBFS.cab");
+                        Console.Error.WriteLine("Error: arguments invalid.  Usage: CBFSInstaller.exe <install|uninstall> CBFS.cab");
                         return -1;
-                }
-
-                // Put the cert back the way it was
-                if (nCertAfter != nCertBefore)
-                {
-                    store.Remove(cert);
                 }
             }
             catch (Exception ex)
@@ -72,6 +69,12 @@ namespace CBFSInstaller
             {
                 // This runs on every path out of the try, including the early return for an
                 // unknown verb.
+                // Put the cert back the way it was; nCertAfter stays 0 until the Add is done.
+                if (nCertAfter > nCertBefore)
+                {
+                    store.Remove(cert);
+                }
+
                 store.Close();
             }
 

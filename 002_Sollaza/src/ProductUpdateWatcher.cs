@@ -106,9 +106,9 @@ namespace Sollaza
       if (!IsConnectedToInternet())
         throw new NoInternetConnectionException();
 
-			// Null when no product with this upgrade code is installed, which fails on the
-			// property access below.
+			// Null when no product with this upgrade code is installed: it has no update to report.
 			var product = ProductInformation.FromUpgradeCode(_productUpgradeCode);
+			if (product == null) return null;
 
       var urls = new[] {
         "https://feeds.vendor.example/products/paidupdates?msiUpgradeCode={0}&productVersion={1}&productLanguage={2}",
