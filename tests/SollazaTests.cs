@@ -17,6 +17,13 @@ namespace Sollaza.Tests
       var nextCheckTime = DateTime.Now.AddDays(7.0);
       RegistrySettings.SetValue(qualifier, "NextCheckTime", nextCheckTime);
       Assert.Equal(nextCheckTime, RegistrySettings.GetValue(qualifier, "NextCheckTime", DateTime.MinValue));
+      var utc = DateTime.UtcNow;
+      RegistrySettings.SetValue(qualifier, "NextCheckTime", utc);
+      Assert.Equal(DateTimeKind.Utc, RegistrySettings.GetValue(qualifier, "NextCheckTime", DateTime.MinValue).Kind);
+      RegistrySettings.SetValue(qualifier, "Enabled", true);
+      Assert.True(RegistrySettings.GetValue(qualifier, "Enabled", false));
+      RegistrySettings.SetValue(qualifier, "Count", 5000000000L);
+      Assert.Equal(5000000000L, RegistrySettings.GetValue(qualifier, "Count", 0L));
 
       var missing = Guid.NewGuid().ToString("B") + @"\ProductUpdates";
       Assert.Equal(DateTime.MinValue, RegistrySettings.GetValue(missing, "NextCheckTime", DateTime.MinValue));

@@ -74,6 +74,8 @@ namespace Sollaza
 			{
 				_threadStopEvent.Set();
 				_thread.Join();
+				_threadStopEvent.Close();
+				_thread = null;
 			}
 		}
 

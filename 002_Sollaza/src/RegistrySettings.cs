@@ -25,7 +25,7 @@ namespace Sollaza
         var defaultDate = (DateTime)(object)defaultValue;
         // The default goes through the same string form, so MinValue parses back unchanged.
         var date = GetValue(qualifier, valueName, defaultDate.ToString("O"));
-        return (T)(object)DateTime.Parse(date);
+        return (T)(object)DateTime.Parse(date, null, System.Globalization.DateTimeStyles.RoundtripKind);
       }
 
       RegistryKey key = null;
@@ -39,8 +39,8 @@ namespace Sollaza
       try
       {
         var result = (key ?? BaseKey).GetValue(valueName, defaultValue);
-        // The cast throws when the stored value has another registry type than T.
-        return (T)result;
+        // The registry keeps types such as bool and long as strings, so the value is converted back to T.
+        return (T)Convert.ChangeType(result, typeof(T));
       }
       finally
       {
