@@ -1,10 +1,8 @@
 using System;
-using System.Linq;
 using System.Threading;
 using System.Runtime.InteropServices;
 using System.Xml;
 using System.Timers;
-using System.Security.Principal;
 using Timer = System.Timers.Timer;
 
 namespace Sollaza
@@ -133,7 +131,7 @@ namespace Sollaza
           updateFeed.Load(feedReader);
 
         // get first entry
-				var updateEntry = (XmlElement)updateFeed.SelectSingleNode("/rss/channel/item");
+				var updateEntry = updateFeed.SelectSingleNode("/rss/channel/item");
 				if (updateEntry != null)
 				{
 					// Assumes every item has title and link text; a missing one throws here.
